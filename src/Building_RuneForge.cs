@@ -70,6 +70,7 @@ namespace RelicWeapons
         {
             foreach (Gizmo gizmo in base.GetGizmos())
                 yield return gizmo;
+            yield return new Command_Action { defaultLabel = "Inscribe runes", defaultDesc = "Choose a colony weapon to inscribe with a rune.", action = OpenWeaponMenu };
         }
     }
 }

@@ -88,10 +88,10 @@ public class Dialog_SelectEnchantment : Window
     {
         Widgets.DrawMenuSection(rect);
         bool weaponIsMelee = weapon.def.IsMeleeWeapon;
-        // Universal runes always qualify, Melee runes only for melee weapons, Ranged runes only
+        // Any runes always qualify, Melee runes only for melee weapons, Ranged runes only
         // for non-melee weapons; the list is sorted by rarity value and then label.
         var defs = DefDatabase<EnchantmentDef>.AllDefs
-            .Where(e => e.weaponType == WeaponTypeFilter.Universal
+            .Where(e => e.weaponType == WeaponTypeFilter.Any
                      || (weaponIsMelee  && e.weaponType == WeaponTypeFilter.Melee)
                      || (!weaponIsMelee && e.weaponType == WeaponTypeFilter.Ranged))
             .OrderBy(e => (int)e.rarity)

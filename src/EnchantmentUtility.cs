@@ -23,7 +23,7 @@ public static class EnchantmentUtility
     public static EnchantmentDef GetRandomEnchantment(EnchantmentRarity minRarity = EnchantmentRarity.Common, bool? isMelee = null)
     {
         // A null isMelee accepts every weapon type; melee excludes Ranged-only runes, and ranged
-        // excludes Melee-only runes, so Universal runes pass either way.
+        // excludes Melee-only runes, so Any runes pass either way.
         var pool = DefDatabase<EnchantmentDef>.AllDefs
             .Where(e => e.rarity >= minRarity)
             .Where(e => isMelee == null || ((isMelee.Value && e.weaponType != WeaponTypeFilter.Ranged)
