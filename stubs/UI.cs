@@ -252,25 +252,20 @@ namespace LudeonTK
         public void AddChild(DebugActionNode child) => children.Add(child);
     }
 
-    /// <summary>The dev menu: every [DebugAction] method in the loaded assemblies under its category.</summary>
+    /// <summary>The dev menu: every [DebugAction] method of the game and its mods, under its category.</summary>
     public static class DebugActionsMenu
     {
         public static List<DebugActionNode> BuildRoots()
         {
             List<DebugActionNode> roots = new List<DebugActionNode>();
-            foreach (Assembly asm in AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic))
+            foreach (MethodInfo m in GenTypes.AllTypes.SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)))
             {
-                Type[] types;
-                try { types = asm.GetTypes(); } catch (ReflectionTypeLoadException e) { types = e.Types.Where(t => t != null).ToArray(); }
-                foreach (MethodInfo m in types.SelectMany(t => t.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic)))
-                {
-                    DebugActionAttribute attr = m.GetCustomAttribute<DebugActionAttribute>();
-                    if (attr == null) continue;
-                    DebugActionNode node = new DebugActionNode($"{attr.category}/{attr.name}", attr.actionType);
-                    if (m.ReturnType == typeof(List<DebugActionNode>)) node.children = (List<DebugActionNode>)m.Invoke(null, null);
-                    else node.action = () => m.Invoke(null, null);
-                    roots.Add(node);
-                }
+                DebugActionAttribute attr = m.GetCustomAttribute<DebugActionAttribute>();
+                if (attr == null) continue;
+                DebugActionNode node = new DebugActionNode($"{attr.category}/{attr.name}", attr.actionType);
+                if (m.ReturnType == typeof(List<DebugActionNode>)) node.children = (List<DebugActionNode>)m.Invoke(null, null);
+                else node.action = () => m.Invoke(null, null);
+                roots.Add(node);
             }
             return roots;
         }
