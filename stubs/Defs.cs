@@ -59,7 +59,6 @@ namespace Verse
         public ProjectileProperties projectile;
         public RaceProperties race;
         public GraphicData graphicData;
-        public int stackLimit = 1;
 
         public bool IsWeapon => equipmentType == EquipmentType.Primary;
         public bool IsRangedWeapon => IsWeapon && verbs != null && verbs.Any(v => !v.IsMeleeAttack);

@@ -81,7 +81,6 @@ namespace Verse
         public static int Seed { set => random = new Random(value); }
         public static float Value => (float)random.NextDouble();
         public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
-        public static float Range(float min, float max) => min + Value * (max - min);
     }
 
     public static class GenCollection

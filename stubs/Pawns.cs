@@ -287,13 +287,11 @@ namespace RimWorld
     public class Pawn_SkillTracker
     {
         public List<SkillRecord> skills = new List<SkillRecord>();
-        public SkillRecord GetSkill(SkillDef def) => skills.First(s => s.def == def);
     }
 
     public class Thought_Memory
     {
         public ThoughtDef def;
-        public int age;
     }
 
     public class MemoryThoughtHandler
@@ -318,7 +316,6 @@ namespace RimWorld
     {
         public List<Faction> AllFactions = DefDatabase<FactionDef>.AllDefs.Select(d => new Faction { def = d }).ToList();
         public Faction OfPlayer => AllFactions.First(f => f.def.isPlayer);
-        public Faction FirstFactionOfDef(FactionDef def) => AllFactions.FirstOrDefault(f => f.def == def);
     }
 
     public enum PawnGenerationContext { All, PlayerStarter, NonPlayer }

@@ -10,7 +10,7 @@ namespace Verse
     public interface IExposable { void ExposeData(); }
 
     public enum LoadSaveMode { Inactive, Saving, LoadingVars }
-    public enum LookMode { Value, Deep, Def }
+    public enum LookMode { Value, Deep }
 
     public class ScribeSaver
     {
@@ -137,7 +137,7 @@ namespace Verse
                 foreach (T item in list)
                 {
                     if (lookMode == LookMode.Deep) Scribe.WriteDeep("li", (IExposable)item);
-                    else Scribe.Write("li", item is Def d ? d.defName : Convert.ToString(item, CultureInfo.InvariantCulture));
+                    else Scribe.Write("li", Convert.ToString(item, CultureInfo.InvariantCulture));
                 }
                 Scribe.current = parent;
             }

@@ -9,7 +9,7 @@ using RimWorld;
 
 namespace Verse
 {
-    public enum DestroyMode { Vanish, KillFinalize, Deconstruct }
+    public enum DestroyMode { Vanish, KillFinalize }
 
     public struct IntVec3
     {

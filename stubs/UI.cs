@@ -21,7 +21,6 @@ namespace Verse
         /// <summary>Moves the slider drawn under the label that contains text.</summary>
         public static void SetSlider(string text, float value) => sliders[text] = value;
         public static void Clear() { Drawn.Clear(); clicks.Clear(); sliders.Clear(); }
-        public static bool Pending => clicks.Count > 0;
 
         internal static string LastLabel => Drawn.Count > 0 ? Drawn[Drawn.Count - 1] : "";
 
@@ -51,8 +50,8 @@ namespace Verse
         }
     }
 
-    public enum GameFont { Tiny, Small, Medium }
-    public enum WindowLayer { GameUI, Dialog, Super }
+    public enum GameFont { Small, Medium }
+    public enum WindowLayer { Dialog }
 
     public static class Text
     {

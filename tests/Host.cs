@@ -12,7 +12,6 @@ using Xunit;
 public abstract class HostTest
 {
     protected static readonly string ModRoot = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "../../../.."));
-    protected static ModContentPack Content => PlayDataLoader.Content;
     protected readonly Map map = new Map();
 
     /// <summary>Runs as the test assembly loads, before any test touches the mod's types.</summary>
