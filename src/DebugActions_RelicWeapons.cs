@@ -130,6 +130,7 @@ namespace RelicWeapons
 				{
 					tierNode.AddChild(new DebugActionNode(def.LabelCap, DebugActionType.ToolMapForPawns, null, pawn =>
 					{
+						if (pawn.equipment == null) { Messages.Message(pawn.LabelShortCap + " cannot hold a weapon.", MessageTypeDefOf.RejectInput); return; }
 						// The weapon is made with its def's default stuff, so stuff-based weapons
 						// are still built.
 						ThingWithComps thing = (ThingWithComps)ThingMaker.MakeThing(def, GenStuff.DefaultStuffFor(def));

@@ -230,7 +230,9 @@ public class Dialog_SelectEnchantment : Window
                        && !string.IsNullOrEmpty(comp.Enchantment.conflictGroup)
                        && comp.Enchantment.conflictGroup == selected.conflictGroup
                        && comp.Enchantment != selected;
-        bool canApply   = selected != null && available >= cost && comp != null && !conflict;
+        // A cursed rune is replaced only after Lift Curse has paid its doubled cost.
+        bool canApply   = selected != null && available >= cost && comp != null && !conflict
+                       && !(comp.Enchantment is { isCursed: true } && comp.Enchantment != selected);
         Color prevColor = GUI.color;
         if (!canApply) GUI.color = new Color(0.5f, 0.5f, 0.5f);
         // The Apply button is always drawn and still takes clicks when greyed; the canApply check

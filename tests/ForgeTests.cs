@@ -88,6 +88,9 @@ public class ForgeTests : HostTest
         Assert.True(smith.health.hediffSet.HasHediff(Def<HediffDef>("RE_AbyssalPact")));
 
         OpenDialog(sword);
+        Frame("[Common] Sharpened [M]", "Apply");
+        Assert.True(sword.GetComp<CompRelicWeapon>().Enchantment.isCursed);
+        Assert.Equal(1750, Silver);
         Frame("Lift Curse (1500 silver)");
         Assert.Null(sword.GetComp<CompRelicWeapon>().Enchantment);
         Assert.Equal(250, Silver);
