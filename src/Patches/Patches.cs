@@ -523,9 +523,9 @@ namespace RelicWeapons.Patches
         public static void Postfix(Thing __instance, ref string __result)
         {
             if (!RelicWeaponsSettings.enabled) return;
-            ThingWithComps ting = __instance as ThingWithComps;
-            if (ting == null) return;
-            CompRelicWeapon comp = ting.GetComp<CompRelicWeapon>();
+            ThingWithComps thing = __instance as ThingWithComps;
+            if (thing == null) return;
+            CompRelicWeapon comp = thing.GetComp<CompRelicWeapon>();
             if (comp == null || comp.Tier == 0) return;
             string extra = comp.GetRelicDescription();
             if (extra != null) __result += "\n" + extra;
@@ -546,12 +546,12 @@ namespace RelicWeapons.Patches
         public static void Prefix(Thing __instance)
         {
             if (!RelicWeaponsSettings.enabled) return;
-            ThingWithComps ting = __instance as ThingWithComps;
-            if (ting == null) return;
-            CompRelicWeapon comp = ting.GetComp<CompRelicWeapon>();
+            ThingWithComps thing = __instance as ThingWithComps;
+            if (thing == null) return;
+            CompRelicWeapon comp = thing.GetComp<CompRelicWeapon>();
             if (comp == null) return;
 
-            Patch_HitEffects.ClearWeaponCounters(ting.thingIDNumber);
+            Patch_HitEffects.ClearWeaponCounters(thing.thingIDNumber);
 
             if (comp.IsBonded && comp.BondedPawnThingID != null)
             {
@@ -581,9 +581,9 @@ namespace RelicWeapons.Patches
         public static void Postfix(Thing __instance, ref string __result)
         {
             if (!RelicWeaponsSettings.enabled) return;
-            ThingWithComps ting = __instance as ThingWithComps;
-            if (ting == null) return;
-            CompRelicWeapon comp = ting.GetComp<CompRelicWeapon>();
+            ThingWithComps thing = __instance as ThingWithComps;
+            if (thing == null) return;
+            CompRelicWeapon comp = thing.GetComp<CompRelicWeapon>();
             if (comp == null || comp.RelicName == null) return;
             __result = "[" + comp.TierLabel + "] " + comp.RelicName + " (" + __result + ")";
         }
@@ -603,9 +603,9 @@ namespace RelicWeapons.Patches
         {
             if (!RelicWeaponsSettings.enabled) return;
             if (dinfo.Def != DamageDefOf.Deterioration) return;
-            ThingWithComps ting = __instance as ThingWithComps;
-            if (ting == null) return;
-            CompRelicWeapon comp = ting.GetComp<CompRelicWeapon>();
+            ThingWithComps thing = __instance as ThingWithComps;
+            if (thing == null) return;
+            CompRelicWeapon comp = thing.GetComp<CompRelicWeapon>();
             if (comp?.Enchantment?.specialEffect == EnchantmentEffect.DurableTemper)
             {
                 dinfo.SetAmount(dinfo.Amount * 0.75f);
