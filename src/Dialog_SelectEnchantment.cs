@@ -94,7 +94,7 @@ public class Dialog_SelectEnchantment : Window
             .Where(e => e.weaponType == WeaponTypeFilter.Any
                      || (weaponIsMelee  && e.weaponType == WeaponTypeFilter.Melee)
                      || (!weaponIsMelee && e.weaponType == WeaponTypeFilter.Ranged))
-            .OrderBy(e => (int)e.rarity)
+            .OrderBy(e => e.rarity)
             .ThenBy(e => e.label)
             .ToList();
 

@@ -44,15 +44,14 @@ namespace RelicWeapons
 
             // Takes the first humanlike kind from the faction's group makers. If pawnGroupMakers
             // is null, the whole chain yields null.
-            var anyKind = parms.faction.def.pawnGroupMakers
+            var kindDef = parms.faction.def.pawnGroupMakers
                 ?.SelectMany(gm => gm.options.Select(o => o.kind))
                 .FirstOrDefault(k => k.race?.race?.Humanlike ?? false);
 
             // Falls back first to a named def, then to any humanlike kind in the database.
-            anyKind = anyKind ?? DefDatabase<PawnKindDef>.GetNamedSilentFail("Mercenary_Slasher")
+            kindDef = kindDef ?? DefDatabase<PawnKindDef>.GetNamedSilentFail("Mercenary_Slasher")
                 ?? DefDatabase<PawnKindDef>.AllDefs.FirstOrDefault(k => k.race?.race?.Humanlike ?? false);
 
-            PawnKindDef kindDef = anyKind;
             if (kindDef == null) return null;
 
             var request = new PawnGenerationRequest(

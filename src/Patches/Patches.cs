@@ -280,7 +280,7 @@ namespace RelicWeapons.Patches
         {
             if (!RelicWeaponsSettings.enabled) return;
             // A death with no damage info has no attacker to credit.
-            if (dinfo == null || !dinfo.HasValue) return;
+            if (!dinfo.HasValue) return;
             Pawn attacker = dinfo.Value.Instigator as Pawn;
             if (attacker == null) return;
             ThingWithComps weapon = attacker.equipment?.Primary;
@@ -348,8 +348,7 @@ namespace RelicWeapons.Patches
                     break;
 
                 case EnchantmentEffect.Weighted:
-                    HediffDef staggerDef = HediffDef.Named("RE_Weighted_Stagger");
-                    EnchantmentUtility.ApplyHediffSeverity(target, staggerDef, 1f, 1f);
+                    EnchantmentUtility.ApplyHediffSeverity(target, HediffDef.Named("RE_Weighted_Stagger"), 1f, 1f);
                     break;
 
                 case EnchantmentEffect.WoundingEdge:
@@ -620,7 +619,7 @@ namespace RelicWeapons.Patches
         /// Finds the shield belt's absorb check by name at runtime and returns null when the belt
         /// type cannot be found, so a caller must handle a missing method.
         /// </summary>
-        public static System.Reflection.MethodBase GetTargetMethod()
+        public static MethodBase GetTargetMethod()
         {
             Type beltType = AccessTools.TypeByName("RimWorld.Apparel_ShieldBelt");
             if (beltType == null) return null;
